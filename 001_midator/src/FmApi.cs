@@ -469,7 +469,7 @@ namespace midator
             {
                 return new RevUpdate { Code = 500, Msg = "类型中必须有ID字段" };
             }
-            return Update<T>(id, v);
+            return Update(F获取类名(cls), id, v);
         }
         /// <summary>
         /// 更新数据信息
@@ -628,7 +628,7 @@ namespace midator
                             // the caller gets 502.
                             if (F检测重新登录())
                             {
-                                return URL(url, method, token, get, post, timeout);
+                                return URL(url, method, m_token, null, post, timeout);
                             }
                             return new RevStr { Code = 502, Msg = "错误,无权限。" };
                         }
@@ -645,7 +645,7 @@ namespace midator
                 {
                     if (F检测重新登录())
                     {
-                        return URL(url, method, token, get, post, timeout);
+                        return URL(url, method, m_token, null, post, timeout);
                     }
                     return new RevStr { Code = 502, Msg = "错误,无权限。" };
                 }
