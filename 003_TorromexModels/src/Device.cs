@@ -1156,7 +1156,7 @@ namespace Torromex.Models
         }
         private int int2bcd(int i)
         {
-            return i;
+            return i / 10 * 16 + i % 10;
         }
         /// <summary>
         /// Writes six registers from 0: second, minute, hour, day, month and the year minus 2000.
@@ -1179,8 +1179,7 @@ namespace Torromex.Models
                     
                 case PVER.VER4:
                     lns = new long[7];
-                    // int2bcd returns its input unchanged, so VER4 is written in plain binary
-                    // here. GetTime decodes VER4 as BCD.
+                    // VER4 clock registers are BCD, as GetTime decodes them.
                     lns[0] = int2bcd(DateTime.Now.Second);
                     lns[1] = int2bcd(DateTime.Now.Minute);
                     lns[2] = int2bcd(DateTime.Now.Hour);
@@ -1369,9 +1368,9 @@ namespace Torromex.Models
             }
 
             // If the header does not parse as a date, the start time is taken from the first field
-            // of a history record instead.
+            // of the first history record instead.
             string[] cs = new string[50];
-            if (this.GetHistory( m_zhan, cs, out msg) == true)
+            if (this.GetHistory(0, cs, out msg) == true)
             {
                 try
                 {
@@ -1557,8 +1556,7 @@ namespace Torromex.Models
                     return false;
                 case PVER.VER4:
                     ushort[] buff = Basic.BYTE2INT(Encoding.ASCII.GetBytes(txt));
-                    // Writes from word 1 of the slot, while GetPhone reads from word 0.
-                    if (this.Write2V( m_zhan, 0x4000 + 6 * index + 1, buff, 6, out msg) == false)
+                    if (this.Write2V( m_zhan, 0x4000 + 6 * index, buff, 6, out msg) == false)
                     {
                         return false;
                     }
@@ -1600,7 +1598,7 @@ namespace Torromex.Models
                     }
                     // Skips the first character, which is the interval word decoded as text, and
                     // cuts at the terminator.
-                    txt = txt.Substring(1, txt.IndexOf(jieshu));
+                    txt = txt.Substring(1, txt.IndexOf(jieshu) - 1);
                     return true;
                 default:
                     msg += Basic.L("不支持的版本号!\n");
@@ -1884,7 +1882,7 @@ namespace Torromex.Models
         /// Function 2, read discrete inputs. Bits are unpacked least significant first from
         /// m_Rx[3].
         /// </summary>
-        public bool ReadDI(byte zhan, int start, int size, bool[] buff, ref string msg)
+        public bool ReadDI(byte zhan, int start, int size, ref bool[] buff, ref string msg)
         {
             if (size < 0)
             {
@@ -2077,12 +2075,10 @@ namespace Torromex.Models
             busy[4] = (byte)(size / 256);
             busy[5] = (byte)(size % 256);
             busy[6] = (byte)((size - 1) / 8 + 1);//字节数
-            for (int i = 0; i < busy[6]; i++)
+            for (int i = 0; i < size; i++)
             {
                 if (buff[i] == true)
-                    busy[7 + i] = 0xff;
-                else
-                    busy[7 + i] = 0;
+                    busy[7 + i / 8] |= (byte)(1 << (i % 8));
             }
             int crc = Convert.ToInt32(Basic.CRC16(busy, 0, busy.Length - 2, m_CRC颠倒));
             busy[busy.Length - 2] = (byte)(crc % 256);
