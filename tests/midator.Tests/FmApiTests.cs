@@ -75,10 +75,10 @@ namespace midator.Tests
 
         static FmApi.sFieldInfo Field(string name, FmApi.E字段类型 type) => new FmApi.sFieldInfo { v名称 = name, v类型 = type };
 
-        void LoginWithModule(string name = "Reading")
+        void LoginWithModule()
         {
             Assert.Equal(200, api.Login("admin", "admin").Code);
-            Assert.Equal(200, api.F创建模块(name, new List<FmApi.sFieldInfo> {
+            Assert.Equal(200, api.F创建模块("Reading", new List<FmApi.sFieldInfo> {
                 Field("Name", FmApi.E字段类型.String), Field("Value", FmApi.E字段类型.Int32), Field("When", FmApi.E字段类型.DateTime) }).Code);
         }
 
