@@ -5,5 +5,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p stubs/bin
 gcc -shared -fPIC -o stubs/bin/ptymodem.so stubs/ptymodem.c -ldl
-LD_PRELOAD="$PWD/stubs/bin/ptymodem.so" LANG=zh_CN.GB2312 DOTNET_CLI_UI_LANGUAGE=en MONO_IOMAP=all \
+LD_PRELOAD="$PWD/stubs/bin/ptymodem.so" LANG=zh_CN.GB2312 LC_MESSAGES=C DOTNET_CLI_UI_LANGUAGE=en MONO_IOMAP=all \
   xvfb-run -a dotnet test Robotics.slnx

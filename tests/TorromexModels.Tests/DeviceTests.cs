@@ -85,7 +85,9 @@ namespace TorromexModels.Tests
                 Assert.False(d.OpenCom("9600,e,8", link, out msg));
                 Assert.Equal("设置参数错误", msg);
                 Assert.False(d.OpenCom("", "/dev/no-such-port", out msg));
-                Assert.NotEqual("", msg);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.Contains("No such file", msg);
             }
             finally
             {
