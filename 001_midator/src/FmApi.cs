@@ -354,7 +354,8 @@ namespace midator
                 {
                     // Only the part before the first "__" is taken as a field name and renamed;
                     // the rest is kept as is, e.g. with Name registered as n, "Name__x" becomes
-                    // "&filter=n__x".
+                    // "&filter=n__x". The item is escaped for the query, so "&", "#" and spaces
+                    // stay in the value.
                     var p = s.Split("__");
                     p[0] = F获取字段名(model, p[0]);
                     string pname = p[0];
@@ -362,7 +363,7 @@ namespace midator
                     {
                         pname = pname + "__" + p[i];
                     }
-                    sb.Append("&filter=" + pname);
+                    sb.Append("&filter=" + Uri.EscapeDataString(pname));
                 }
 
             }

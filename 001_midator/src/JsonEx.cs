@@ -1,9 +1,9 @@
 /*
  * Converts Bitmap, Image and DateTime values for Json.NET and supplies the serializer settings
  * that register it. Pictures are saved as BMP bytes and written as the JSON text of that byte
- * array; reading wraps the string back into a JSON string, turns it into bytes and rebuilds a
- * Bitmap. Dates are written as text to the second and parsed back with TryParse. The two hex
- * helpers stand apart from the converter.
+ * array; reading takes that string (or plain base64 text, wrapped in quotes), turns it into
+ * bytes and rebuilds a Bitmap. Dates are written as text to the second and parsed back with
+ * TryParse. The two hex helpers stand apart from the converter.
  */
 using Newtonsoft.Json;
 using System;
@@ -73,11 +73,15 @@ namespace midator
                         {
                             return null;
                         }
-                        // Wrapping the text in quotes makes Json.NET read it as a base64 JSON
-                        // string and return its bytes.
-                        byte[] buffer = JsonConvert.DeserializeObject<byte[]>("\"" + (string)reader.Value + "\"");
+                        // The text WriteJson wrote is already a quoted base64 JSON string; plain
+                        // base64 text is wrapped in quotes first. Json.NET then returns its bytes.
+                        string text = (string)reader.Value;
+                        byte[] buffer = JsonConvert.DeserializeObject<byte[]>(text.StartsWith("\"") ? text : "\"" + text + "\"");
                         MemoryStream ms = new MemoryStream(buffer);
-                        Bitmap bc = (Bitmap)Bitmap.FromStream(ms);
+                        // A picture read from a stream needs that stream for its whole life, so a
+                        // copy is returned and the stream can be closed.
+                        Bitmap bc;
+                        using (Image img = Bitmap.FromStream(ms)) { bc = new Bitmap(img); }
                         ms.Close();
                         return bc;
                     }
@@ -145,11 +149,11 @@ namespace midator
         public static string Hex2Str(byte[] by, int start, int size)
         {
             StringBuilder sb = new StringBuilder();
-            // A size of -1 means the whole array; any other size renders exactly that many bytes
-            // from start.
+            // A size of -1 means the rest of the array from start; any other size renders exactly
+            // that many bytes from start.
             if (size == -1)
             {
-                size = by.Length;
+                size = by.Length - start;
             }
             for (int i = 0; i < size; i++)
             {

@@ -215,7 +215,7 @@ namespace midator.Tests
             api.Insert(new Pump { Flow = 5, Name = "p2" });
 
             var r = api.Search<Pump>(new[] { "Flow__gt__2" }, null, 0, 80, "Flow__desc");
-            Assert.Contains("filter=流量__gt__2", api.LastUrlData.url);
+            Assert.Contains("filter=" + Uri.EscapeDataString("流量__gt__2"), api.LastUrlData.url);
             Assert.Contains("orderby=流量__desc", api.LastUrlData.url);
             Assert.Equal(new[] { ("p2", 5), ("p1", 3) }, r.Data.Select(p => (p.Name, p.Flow)));
 
@@ -249,6 +249,9 @@ namespace midator.Tests
                 for (int y = 0; y < 2; y++)
                     Assert.Equal(pic.GetPixel(x, y).ToArgb(), back.Pic.GetPixel(x, y).ToArgb());
             Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), back.Taken);
+
+            var again = JsonConvert.DeserializeObject<Photo>(JsonConvert.SerializeObject(back)).Pic;
+            Assert.Equal(pic.GetPixel(2, 1).ToArgb(), again.GetPixel(2, 1).ToArgb());
         }
 
         [Fact]
