@@ -81,9 +81,8 @@ namespace Torromex.Models
         }
 
         /// <summary>
-        /// The last two bytes of the first size bytes are taken as the stored CRC, low byte first,
-        /// and compared against the CRC of the bytes before them. size must be at least 2. This
-        /// checks Data[size-2] and Data[size-1] from index 0 even when start is not 0.
+        /// The last two of the size bytes from start are taken as the stored CRC, low byte first,
+        /// and compared against the CRC of the bytes before them. size must be at least 2.
         /// </summary>
         public static bool CRC16校验(byte[] Data, int start, int size, bool diandao)
         {
@@ -95,22 +94,22 @@ namespace Torromex.Models
             // through the same flag.
             if (diandao)
             {
-                if (Data[size - 2] != L)
+                if (Data[start + size - 2] != L)
                 {
                     return false;
                 }
-                if (Data[size - 1] != H)
+                if (Data[start + size - 1] != H)
                 {
                     return false;
                 }
             }
             else
             {
-                if (Data[size - 2] != L)
+                if (Data[start + size - 2] != L)
                 {
                     return false;
                 }
-                if (Data[size - 1] != H)
+                if (Data[start + size - 1] != H)
                 {
                     return false;
                 }
@@ -134,19 +133,18 @@ namespace Torromex.Models
         }
 
         /// <summary>
-        /// Splits a value packed by Data2Long into bytes, lowest field first, using widths
-        /// 4,5,5,6,6. These widths are in the reverse of the packing order, so a[0] receives the
-        /// low 4 bits of the seconds field and not the second itself. Byte 6 is never written and
-        /// stays zero.
+        /// Splits a value packed by Data2Long into bytes, lowest field first, using the packing
+        /// widths 6,6,5,5,4: second, minute, hour, day, month, then the two-digit year in a[5].
+        /// Byte 6 is never written and stays zero.
         /// </summary>
         public static byte[] DateByte(Int64 d)
         {
             int[] A = new int[5];
-            A[0] = 4;
-            A[1] = 5;
+            A[0] = 6;
+            A[1] = 6;
             A[2] = 5;
-            A[3] = 6;
-            A[4] = 6;
+            A[3] = 5;
+            A[4] = 4;
             byte[] a = new byte[7];
             for (int i = 0; i <= 4; i++)
             {
@@ -342,14 +340,16 @@ namespace Torromex.Models
             try
             {
                 FileStream fs = File.Open(Environment.GetEnvironmentVariable("TEMP") + "\\debug.txt", FileMode.Append, FileAccess.Write);
-                // The same line is written five times on every call. Any exception, such as TEMP
-                // being unset or the file being locked, is swallowed.
+                // The line is written once, on the first of up to five tries that finds the file
+                // writable. Any exception, such as TEMP being unset or the file being locked, is
+                // swallowed.
                 for (int i = 0; i < 5; i++)
                 {
                     if (fs.CanWrite)
                     {
                         byte[] by = System.Text.Encoding.UTF8.GetBytes(DateTime.Now.ToString("u") + "\t" + msg + "\t" + val + "\r\n");
                         fs.Write(by, 0, by.Length);
+                        break;
                     }
                 }
                 fs.Close();
@@ -434,11 +434,10 @@ namespace Torromex.Models
                             isFU = true;
                             tempstrarr[0] = tempstrarr[0].Substring(1, tempstrarr[0].Length - 1);
                         }
-                        // The part before the comma must contain a '.', or num_str[1] does not
-                        // exist.
+                        // Without a '.' in the part before the comma there are no decimals.
                         string[] num_str = tempstrarr[0].Split('.');
                         ctr_char1 = (byte)(ctr_char1 | (num_str[0].Length << 4));
-                        ctr_char1 = (byte)(ctr_char1 | (num_str[1].Length << 1));
+                        ctr_char1 = (byte)(ctr_char1 | ((num_str.Length > 1 ? num_str[1].Length : 0) << 1));
                         if (isFU)
                         {
                             ctr_char1 = (byte)(ctr_char1 | (0x01));
@@ -635,7 +634,8 @@ namespace Torromex.Models
                 ret[i] = 0xFF;
             }
             string[] datas;
-            string[] strarr = File.ReadAllText(path).Replace(" ", "").Replace("\n", "").Split('q');
+            // Line ends of any kind (CR LF, LF or CR) become one CR, which ends each address line.
+            string[] strarr = File.ReadAllText(path).Replace(" ", "").Replace("\r", "").Replace("\n", "\r").Split('q');
             datas = strarr[0].Split('@');
             for (int i = 0; i < datas.Length; i++)
             {
@@ -669,6 +669,9 @@ namespace Torromex.Models
                 start |= address[1];
                 start <<= 8;
                 start |= address[2];
+                // The image starts at 0x8000; a segment below it, such as information memory, is
+                // not part of it.
+                if (start < 0x8000) continue;
 
                 for (ulong j = 0; j < (ulong)bytedata.Length; j++)
                 {
@@ -681,9 +684,10 @@ namespace Torromex.Models
 
         /// <summary>
         /// Splits the file on ':' and takes the data field of each record. stringToByteArray drops
-        /// the 4 header bytes (count, address, type) and the trailing checksum. The record
-        /// addresses are not used: data is placed one record after another, and the first record is
-        /// skipped because it only sets BaseAddress to 0.
+        /// the 4 header bytes (count, address, type) and the trailing checksum. A data record (type
+        /// 0) lands at BaseAddress plus its own address, counted from 0x8000 as in LoadTxTFile;
+        /// extended segment (2) and linear (4) address records set BaseAddress, and data below
+        /// 0x8000 is not part of the image.
         /// </summary>
         public static bool LoadHEXFile(string path, out byte[] ret, out string msg)
         {
@@ -708,7 +712,7 @@ namespace Torromex.Models
                 {
                     continue;
                 }
-                int tmpidx = datas[i].IndexOf('\r');
+                int tmpidx = datas[i].IndexOfAny(new[] { '\r', '\n' });
                 if (tmpidx == -1)
                 {
                     tmpidx = datas[i].Length;
@@ -719,16 +723,18 @@ namespace Torromex.Models
                 string str = byteArrayToString(addr_and_data);
                 AddLgoToTXT(string.Format("日期:{0} 数据 {1} 长度{2}", System.DateTime.Now, str, (str.Length / 2)), "日志");
 
-                if (Type == 0)
+                Type = Convert.ToInt32(adderssstr.Substring(6, 2), 16);
+                StartAddress = Convert.ToInt32(adderssstr.Substring(2, 4), 16) - 0x8000;
+                if (Type != 0)
                 {
-                    BaseAddress = StartAddress;
-                    if (Type == 0)
+                    if (Type == 2 || Type == 4)
                     {
-                        Type++;
+                        BaseAddress = (addr_and_data[0] * 256 + addr_and_data[1]) << (Type == 2 ? 4 : 16);
                     }
                 }
                 else
                 {
+                    if (StartAddress + BaseAddress < 0) continue;
                     for (ulong j = 0; j < (ulong)addr_and_data.Length; j++)
                     {
                         ret[StartAddress + BaseAddress] = addr_and_data[j];

@@ -204,7 +204,8 @@ namespace Torromex.Models
                                 SerialPort port1 = port as SerialPort;
                                 port1.Close();
                                 port1.Open();
-                                m_port = new LOCKPORT(port1);
+                                // The reopened port stays under the lock this call holds.
+                                m_port.port = port1;
                             }
                             catch (Exception ex)
                             {
@@ -1384,7 +1385,7 @@ namespace Torromex.Models
             }
             else
             {
-                return true;
+                return false;
             }
         }
         /// <summary>
@@ -1622,6 +1623,8 @@ namespace Torromex.Models
             if (m_port != null)
             {
                 object port = this.m_port.WaitPort();
+                // Another request still holds the port, so it cannot be closed now.
+                if (port == null) return false;
                 switch (port.GetType().ToString())
                 {
                     case "System.IO.Ports.SerialPort":
@@ -1902,7 +1905,7 @@ namespace Torromex.Models
             int crc = Convert.ToInt32(Basic.CRC16(busy, 0, 6, m_CRC颠倒));
             busy[6] = (byte)(crc % 256);
             busy[7] = (byte)(crc / 256);
-            if (this.SendData(busy, m_delay, size / 9 + 6, true, out msg) == false) return false;
+            if (this.SendData(busy, m_delay, (size + 7) / 8 + 5, true, out msg) == false) return false;
             if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
             {
                 msg = "回复的不是本条指令.";
@@ -1995,8 +1998,8 @@ namespace Torromex.Models
             }
 
             {
-                buff = new UInt16[size + 1];
-                for (int i = 0; i <= size; i++)
+                buff = new UInt16[size];
+                for (int i = 0; i < size; i++)
                 {
                     buff[i] = (m_Rx[i * 2 + 3]);
                     buff[i] <<= 8;

@@ -81,11 +81,10 @@ namespace Torromex.Models {
     }
 
     //==寫入log txt (name: log名稱, logstring 要寫入的文字)==
-    object obj = new object();
+    static object obj = new object();
     public void AddLgoToTXT(string name, string logstring)
     {
-      // Per-instance lock: only calls on the same object serialize, not writes to the same name
-      // from other instances.
+      // Static, so writes to the same name from every instance serialize.
       lock (obj)
       {
         var logFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\log";

@@ -22,6 +22,7 @@ namespace TorromexModels.Tests
             Assert.True(Basic.CRC16校验(frame, 0, 8, false));
             frame[3] = 1;
             Assert.False(Basic.CRC16校验(frame, 0, 8, false));
+            Assert.True(Basic.CRC16校验(new byte[] { 0xAA, 1, 3, 0, 0, 0, 1, 0x84, 0x0A }, 1, 8, false));
             Assert.Equal(0xF7, Basic.CRC_E5(Digits, 0, Digits.Length));
             Assert.Equal(0x2189, Basic.CRC_CCIT(0, Digits, Digits.Length));
             Assert.Equal(0x906E ^ 0xFFFF, Basic.CRC_CCIT(0xFFFF, Digits, Digits.Length));
@@ -35,7 +36,7 @@ namespace TorromexModels.Tests
             Assert.Equal(1566755000L, packed);
             Assert.Equal(t, Basic.Long2Date(packed));
             Assert.Equal(new DateTime(2000, 1, 1), Basic.Long2Date(0));
-            Assert.Equal(new byte[] { 8, 11, 4, 11, 22, 23, 0 }, Basic.DateByte(packed));
+            Assert.Equal(new byte[] { 56, 34, 12, 17, 5, 23, 0 }, Basic.DateByte(packed));
         }
 
         [Fact]
@@ -64,6 +65,8 @@ namespace TorromexModels.Tests
             Assert.Equal(new byte[] { 0x41, 0, 67, 1, 44, 0x42, 0xFF, 0xFF }, ret);
             Assert.True(Basic.Str_fanyi("[12.3,7][-1.25,2]", ref ret, false, out msg));
             Assert.Equal(new byte[] { 0, 0x22, 0, 7, 0, 0x15, 0, 2, 0xFF, 0xFF }, ret);
+            Assert.True(Basic.Str_fanyi("[12,7]", ref ret, false, out msg));
+            Assert.Equal(new byte[] { 0, 0x20, 0, 7, 0xFF, 0xFF }, ret);
             Assert.True(Basic.Str_fanyi("温[5]", ref ret, false, out msg));
             Assert.Equal(new byte[] { 0xCE, 0xC2, 0, 67, 0, 5, 0xFF, 0xFF }, ret);
             Assert.True(Basic.Str_fanyi("A[5]", ref ret, true, out msg));
@@ -96,11 +99,20 @@ namespace TorromexModels.Tests
             Assert.Equal(261888, image.Length);
             Assert.Equal(new byte[] { 1, 2, 3, 0xFF }, image.Take(4));
             Assert.Equal(0xAA, image[0x10]);
+            File.WriteAllText(txt, "@1800\n11 22\n@8000\n01 02 03\n@8010\nAA\nq\n");
+            Assert.True(Basic.LoadMSP430File(txt, out image, out msg), msg);
+            Assert.Equal(new byte[] { 1, 2, 3, 0xFF }, image.Take(4));
+            Assert.Equal(0xAA, image[0x10]);
 
             string hex = Path.Combine(dir, "fw.hex");
-            File.WriteAllText(hex, ":020000040000FA\r\n:0400000001020304F2\r\n:0200040005068D\r\n:00000001FF\r\n");
+            File.WriteAllText(hex, ":020000040000FA\r\n:048000000102030472\r\n:0280040005066F\r\n:00000001FF\r\n");
             Assert.True(Basic.LoadMSP430File(hex, out image, out msg));
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 0xFF }, image.Take(7));
+            File.WriteAllText(hex, ":048000000102030472\n:01801000AAC5\n:021800001122B3\n:020000040001F9\n:02000000556643\n:00000001FF\n");
+            Assert.True(Basic.LoadMSP430File(hex, out image, out msg));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 0xFF }, image.Take(5));
+            Assert.Equal(new byte[] { 0xFF, 0xAA, 0xFF }, image.Skip(0xF).Take(3));
+            Assert.Equal(new byte[] { 0x55, 0x66, 0xFF }, image.Skip(0x8000).Take(3));
 
             Assert.False(Basic.LoadMSP430File(Path.Combine(dir, "none.txt"), out image, out msg));
             Assert.Equal("文件不存在！", msg);
@@ -140,7 +152,7 @@ namespace TorromexModels.Tests
             Environment.SetEnvironmentVariable("TEMP", temp);
             Basic.DebugTXT("probe", "42");
             string[] lines = File.ReadAllLines(Path.Combine(temp, "debug.txt"));
-            Assert.Equal(5, lines.Length);
+            Assert.Single(lines);
             Assert.All(lines, l => Assert.EndsWith("\tprobe\t42", l));
         }
 

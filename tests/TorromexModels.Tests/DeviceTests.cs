@@ -60,6 +60,9 @@ namespace TorromexModels.Tests
             Assert.Equal("other is not connected", msg);
 
             var socket = (Socket)d.m_port.port;
+            d.m_port.WaitPort();
+            Assert.False(d.CloseDevice());
+            d.m_port.Release();
             Assert.True(d.CloseDevice());
             Assert.Null(d.m_port);
             Assert.False(socket.Connected);
@@ -81,6 +84,13 @@ namespace TorromexModels.Tests
                 Assert.True(d.Write1V(2, 100, 4321, out msg), msg);
                 Assert.Equal(4321, ReadOne(d, 100));
                 Assert.True(d.CloseDevice());
+
+                Assert.True(d.OpenCom("9600,n,8,1", link, out msg), msg);
+                ((System.IO.Ports.SerialPort)d.m_port.port).Close();
+                Assert.True(d.Write1V(2, 100, 4322, out msg), msg);
+                Assert.True(d.m_port.sem.WaitOne(0));
+                Assert.False(d.m_port.sem.WaitOne(0));
+                d.m_port.Release();
 
                 Assert.False(d.OpenCom("9600,e,8", link, out msg));
                 Assert.Equal("设置参数错误", msg);
@@ -307,13 +317,15 @@ namespace TorromexModels.Tests
             Assert.True(d.Write1DO(2, 10, false, out msg), msg);
             Assert.True(d.ReadDO(2, 10, out msg), msg);
 
-            var pattern = new[] { true, false, true, true, false, false, false, true, false, true };
+            var pattern = new[] { true, false, true, true, false, false, false, true, false, true, true, false, false, false, false, true, true };
             Assert.True(d.Write2DO(2, 20, pattern.Length, pattern, out msg), msg);
             Assert.True(d.Read2DO(2, 20, pattern.Length, out coils, out msg), msg);
             Assert.Equal(pattern, coils);
             bool[] inputs = null;
             Assert.True(d.ReadDI(2, 20, 8, ref inputs, ref msg), msg);
             Assert.Equal(pattern.Take(8), inputs.Take(8));
+            Assert.True(d.ReadDI(2, 20, 17, ref inputs, ref msg), msg);
+            Assert.Equal(pattern, inputs.Take(17));
 
             Assert.True(d.Write2V(2, 300, new ushort[] { 7, 8, 9 }, 3, out msg));
             Assert.True(d.ReadAI(2, 300, 3, out ushort[] registers, out msg), msg);
