@@ -1160,8 +1160,8 @@ namespace Torromex.Models
             return i / 10 * 16 + i % 10;
         }
         /// <summary>
-        /// Writes six registers from 0: second, minute, hour, day, month and the year minus 2000.
-        /// The values come from the local clock and the dt argument is not used.
+        /// Writes six registers from 0: second, minute, hour, day, month and the year minus 2000,
+        /// taken from dt.
         /// </summary>
         public bool SetTime(DateTime dt, out string msg)
         {
@@ -1170,23 +1170,23 @@ namespace Torromex.Models
             {
                 case PVER.VER3:
                     long[] lns = new long[7];
-                    lns[0] = DateTime.Now.Second;
-                    lns[1] = DateTime.Now.Minute;
-                    lns[2] = DateTime.Now.Hour;
-                    lns[3] = DateTime.Now.Day;
-                    lns[4] = DateTime.Now.Month;
-                    lns[5] = DateTime.Now.Year - 2000;
+                    lns[0] = dt.Second;
+                    lns[1] = dt.Minute;
+                    lns[2] = dt.Hour;
+                    lns[3] = dt.Day;
+                    lns[4] = dt.Month;
+                    lns[5] = dt.Year - 2000;
                     return this.Write2V( m_zhan, 0, lns, lns.Length-1, out msg);
                     
                 case PVER.VER4:
                     lns = new long[7];
                     // VER4 clock registers are BCD, as GetTime decodes them.
-                    lns[0] = int2bcd(DateTime.Now.Second);
-                    lns[1] = int2bcd(DateTime.Now.Minute);
-                    lns[2] = int2bcd(DateTime.Now.Hour);
-                    lns[3] = int2bcd(DateTime.Now.Day);                    
-                    lns[4] = int2bcd(DateTime.Now.Month);
-                    lns[5] = int2bcd(DateTime.Now.Year - 2000);
+                    lns[0] = int2bcd(dt.Second);
+                    lns[1] = int2bcd(dt.Minute);
+                    lns[2] = int2bcd(dt.Hour);
+                    lns[3] = int2bcd(dt.Day);                    
+                    lns[4] = int2bcd(dt.Month);
+                    lns[5] = int2bcd(dt.Year - 2000);
                     return this.Write2V( m_zhan, 0, lns, lns.Length - 1, out msg);
                 default:
                     msg += Basic.L("不支持的版本号!\n");
@@ -1556,7 +1556,8 @@ namespace Torromex.Models
                     msg = "此版本不支持此功能!";
                     return false;
                 case PVER.VER4:
-                    ushort[] buff = Basic.BYTE2INT(Encoding.ASCII.GetBytes(txt));
+                    // A shorter number is padded with NULs to fill the 6-word slot.
+                    ushort[] buff = Basic.BYTE2INT(Encoding.ASCII.GetBytes(txt.PadRight(12, '\0')));
                     if (this.Write2V( m_zhan, 0x4000 + 6 * index, buff, 6, out msg) == false)
                     {
                         return false;
@@ -1595,11 +1596,11 @@ namespace Torromex.Models
                         inc += 6;
                         byte[] fmm = Basic.INT2BYTE(buff);
                         txt += Encoding.Unicode.GetString(fmm);
-                        if (txt.IndexOf(jieshu) != -1) break;
+                        if (txt.IndexOf(jieshu, 1, StringComparison.Ordinal) != -1) break;
                     }
-                    // Skips the first character, which is the interval word decoded as text, and
-                    // cuts at the terminator.
-                    txt = txt.Substring(1, txt.IndexOf(jieshu) - 1);
+                    // Skips the first character, which is the interval word decoded as text (NUL
+                    // for an interval of 0), and cuts at the terminator after it.
+                    txt = txt.Substring(1, txt.IndexOf(jieshu, 1, StringComparison.Ordinal) - 1);
                     return true;
                 default:
                     msg += Basic.L("不支持的版本号!\n");

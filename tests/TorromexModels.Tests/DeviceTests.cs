@@ -178,6 +178,9 @@ namespace TorromexModels.Tests
                 DateTime read = DateTime.MinValue;
                 Assert.True(d.GetTime(ref read, out msg), msg);
                 Assert.InRange((DateTime.Now - read).TotalSeconds, -1, 3);
+                Assert.True(d.SetTime(new DateTime(2024, 3, 4, 5, 6, 7), out msg), msg);
+                Assert.True(d.GetTime(ref read, out msg), msg);
+                Assert.InRange((read - new DateTime(2024, 3, 4, 5, 6, 7)).TotalSeconds, 0, 2);
             }
         }
 
@@ -261,12 +264,20 @@ namespace TorromexModels.Tests
             string txt = "";
             Assert.True(d.GetPhone(1, ref txt, ref msg), msg);
             Assert.Equal("861380013800", txt);
+            Assert.True(d.SetPhone(1, "10086", ref msg), msg);
+            txt = "";
+            Assert.True(d.GetPhone(1, ref txt, ref msg), msg);
+            Assert.Equal("10086", txt.TrimEnd('\0'));
 
             Assert.True(d.SetSMS(0, 30, "温度过高", ref msg), msg);
             long jg = 0;
             txt = "";
             Assert.True(d.GetSMS(0, ref jg, ref txt, ref msg), msg);
             Assert.Equal((30L, "温度过高"), (jg, txt));
+            Assert.True(d.SetSMS(1, 0, "温度过低请检查", ref msg), msg);
+            txt = "";
+            Assert.True(d.GetSMS(1, ref jg, ref txt, ref msg), msg);
+            Assert.Equal((0L, "温度过低请检查"), (jg, txt));
 
             d.m_ver = PVER.VER3;
             Assert.False(d.GetPhone(1, ref txt, ref msg));
