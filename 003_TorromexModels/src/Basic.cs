@@ -313,15 +313,14 @@ namespace Torromex.Models
         }
 
         /// <summary>
-        /// A size of -1 means the whole array starting from index 0. In that case start should be
-        /// 0, or the read goes past the end of the array.
+        /// A size of -1 means the rest of the array from start.
         /// </summary>
         public static string Hex2Str(byte[] by, int start, int size, bool speace)
         {
             StringBuilder Ret = new StringBuilder();
             if (size == -1)
             {
-                size = by.Length;
+                size = by.Length - start;
             }
 
             for (int i = 0; i < size; i++)
