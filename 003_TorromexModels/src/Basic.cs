@@ -301,7 +301,7 @@ namespace Torromex.Models
                     hex[1] = Data[i * 2 + 1];
                     // If a pair is not valid hex, the call stops with false, and the bytes
                     // converted so far remain in ret.
-                    ret[count++] = (byte)Convert.ToByte(System.Text.Encoding.Default.GetString(hex), 16);
+                    ret[count++] = Convert.ToByte(System.Text.Encoding.Default.GetString(hex), 16);
                 }
                 catch (Exception ex)
                 {
@@ -555,7 +555,7 @@ namespace Torromex.Models
             crc = reg_init;
             for (int i = 0; i < len; i++)
             {
-                da = (byte)(ptr[i]);
+                da = ptr[i];
                 crc = (ushort)((crc / 16) ^ crc16_ccitt_table_1_4[(crc ^ da) & 0x000F]);
                 crc = (ushort)((crc / 16) ^ crc16_ccitt_table_1_4[(crc ^ (da / 16)) & 0x000F]);
             }

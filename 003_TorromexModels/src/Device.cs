@@ -991,7 +991,7 @@ namespace Torromex.Models
         private double F获取值(int index, UInt16 val)
         {
             double ret;
-            ret = (float)val;
+            ret = val;
             if (m_tongdao[index].isfuhao == true)
             {
                 if (val > 32767) ret -= 65536;
@@ -1329,14 +1329,14 @@ namespace Torromex.Models
                     {
                         return false;
                     }
-                    ret = ((int)bufn[0] * 65536 + bufn[1]) / (m_tongdao.Length + 2) / 2;
+                    ret = (bufn[0] * 65536 + bufn[1]) / (m_tongdao.Length + 2) / 2;
                     return true;
                 case PVER.VER4:
                     if (this.Read2V( m_zhan, 95, 2, out bufn, out msg) == false)
                     {
                         return false;
                     }
-                    ret = ((int)bufn[0] * 65536 + bufn[1]) / (m_tongdao.Length + 6) / 2;
+                    ret = (bufn[0] * 65536 + bufn[1]) / (m_tongdao.Length + 6) / 2;
                     return true;
                 default:
                     msg += Basic.L("不支持的版本号!\n");
@@ -1852,7 +1852,7 @@ namespace Torromex.Models
             busy[3] = (byte)(start % 256);
             busy[4] = (byte)(size / 256);
             busy[5] = (byte)(size % 256);
-            int crc = Convert.ToInt32(Basic.CRC16(busy, 0, 6, m_CRC颠倒));
+            int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
             busy[6] = (byte)(crc % 256);
             busy[7] = (byte)(crc / 256);
             int num;
@@ -1903,7 +1903,7 @@ namespace Torromex.Models
             busy[3] = (byte)(start % 256);
             busy[4] = (byte)(size / 256);
             busy[5] = (byte)(size % 256);
-            int crc = Convert.ToInt32(Basic.CRC16(busy, 0, 6, m_CRC颠倒));
+            int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
             busy[6] = (byte)(crc % 256);
             busy[7] = (byte)(crc / 256);
             if (this.SendData(busy, m_delay, (size + 7) / 8 + 5, true, out msg) == false) return false;
@@ -1987,7 +1987,7 @@ namespace Torromex.Models
             busy[3] = (byte)(start % 256);//地址
             busy[4] = (byte)(size / 256);
             busy[5] = (byte)(size % 256);
-            int crc = Convert.ToInt32(Basic.CRC16(busy, 0, 6, m_CRC颠倒));
+            int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
             busy[6] = (byte)(crc % 256);
             busy[7] = (byte)(crc / 256);
             byte[] a = new byte[size * 2 + 6 + 1];
@@ -2046,7 +2046,7 @@ namespace Torromex.Models
             busy[3] = (byte)(index % 256);
             busy[4] = (byte)(val / 256);
             busy[5] = (byte)(val % 256);
-            int crc = Convert.ToInt32(Basic.CRC16(busy, 0, 6, m_CRC颠倒));
+            int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
             busy[6] = (byte)(crc % 256);
             busy[7] = (byte)(crc / 256);
             if (this.SendData(busy, m_delay, 8, true, out msg) == false) return false;
@@ -2084,7 +2084,7 @@ namespace Torromex.Models
                 if (buff[i] == true)
                     busy[7 + i / 8] |= (byte)(1 << (i % 8));
             }
-            int crc = Convert.ToInt32(Basic.CRC16(busy, 0, busy.Length - 2, m_CRC颠倒));
+            int crc = Basic.CRC16(busy, 0, busy.Length - 2, m_CRC颠倒);
             busy[busy.Length - 2] = (byte)(crc % 256);
             busy[busy.Length - 1] = (byte)(crc / 256);
             if (this.SendData(busy, m_delay, 8, true, out msg) == false) return false;
@@ -2127,7 +2127,7 @@ namespace Torromex.Models
                 busy[2] = (byte)((index + i) / 256);
                 busy[3] = (byte)((index + i) % 256);
                 busy[4] = 0;//数量 00
-                busy[5] = (byte)num;
+                busy[5] = num;
                 busy[6] = (byte)(num * 2);
 
                 for (int j = 0; j < num; j++)
@@ -2202,7 +2202,7 @@ namespace Torromex.Models
                 busy[7] = (byte)(start1);
                 busy[8] = (byte)(num >> 8);
                 busy[9] = num;
-                int crc = Convert.ToInt32(Basic.CRC16(busy, 0, 10, m_CRC颠倒));
+                int crc = Basic.CRC16(busy, 0, 10, m_CRC颠倒);
                 busy[10] = (byte)(crc % 256);
                 busy[11] = (byte)(crc / 256);
                 if (this.SendData(busy, m_delay, num * 2 + 2 + 5, true, out msg) == false) return false;
