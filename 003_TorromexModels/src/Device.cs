@@ -740,7 +740,7 @@ namespace Torromex.Models
             msg = "";
             if (m_ver == PVER.VER3)
             {
-                ushort[] buff = new ushort[name.Length];
+                ushort[] buff;
                 // Full-width commas and spaces are normalised so the device-side split on ','
                 // gives the same channel count as written at 8196.
                 name = name.Replace("，", ",");
@@ -798,8 +798,7 @@ namespace Torromex.Models
                         UInt16 num = buff[0];
                         if (buff[0] > 300) return false;
                         if (this.Read2V( m_zhan, 8216, num, out buff, out msg) == false) return false;
-                        byte[] str = new byte[256];
-                        str = Basic.INT2BYTE(buff);
+                        byte[] str = Basic.INT2BYTE(buff);
                         // The name string is decoded as GB2312. NUL and 0xFF padding left from
                         // erased flash are stripped before splitting.
                         names = GetEncoding(str);
@@ -1259,7 +1258,7 @@ namespace Torromex.Models
             switch (m_ver)
             {
                 case PVER.VER3:
-                    ushort []  bufs = new ushort[16];
+                    ushort []  bufs;
                     // VER3 keeps at most 15 characters and a NUL terminator, which becomes 16
                     // bytes or 8 registers for ASCII names.
                     if (name.Length >= 15) name = name.Substring(0, 15);
@@ -1275,7 +1274,7 @@ namespace Torromex.Models
                     if (WriteTongDao(taodao, out msg) == false) return false;
                     return true;
                 case PVER.VER4:
-                    ushort[] buff = new ushort[16];
+                    ushort[] buff;
 
 
                     // VER4 names are exactly 14 characters, truncated or padded with spaces. That
@@ -1350,7 +1349,7 @@ namespace Torromex.Models
         /// </summary>
         public bool GetHistoryStartTime(out string msg)
         {
-            ushort[] buff = new ushort[8];
+            ushort[] buff;
             if (this.ReadFile(this.m_zhan, 0XF, 0x7FF7, 8, out buff, out msg) == false)
             {
                 return false;
@@ -1398,7 +1397,7 @@ namespace Torromex.Models
             switch (m_ver)
             {
                 case PVER.VER3:
-                    ushort[] bufs = new ushort[51];
+                    ushort[] bufs;
                     // History is addressed in 32768-word pages. Example: record 10000 with 3
                     // channels on VER3 sits at word 50000, which is page 1, offset 17232.
                     int n2 = (int)(index * (m_tongdao.Length + 2) / 32768);
@@ -1425,7 +1424,6 @@ namespace Torromex.Models
                     }
                     return true;
                 case PVER.VER4:
-                    bufs = new ushort[51];
                     n2 = (int)(index * (m_tongdao.Length + 6) / 32768); //处理跳页
                     UInt16 zdz = (ushort)(index * (m_tongdao.Length + 6) % 32768);
                     // VER4 retries every 300 ms until the read succeeds, so this call does not
@@ -1477,7 +1475,7 @@ namespace Torromex.Models
             switch (m_ver)
             {
                 case PVER.VER3:
-                    ushort[] nums = new ushort[7];
+                    ushort[] nums;
                     if (this.Read2V( m_zhan, 0, 6, out nums, out msg) == false)
                     {
                         ret = Convert.ToDateTime("2000-01-01 00:00:00");
@@ -1529,14 +1527,13 @@ namespace Torromex.Models
         /// </summary>
         public bool GetPhone(int index, ref string txt, ref string msg)
         {
-            int inc = 0;
             switch (m_ver)
             {
                 case PVER.VER3:
                     msg = "此版本不支持此功能!";
                     return false;
                 case PVER.VER4:
-                    if (this.Read2V( m_zhan, (ushort)(0x4000 + 6 * index + inc), 6, out ushort[] buff, out msg) == false)
+                    if (this.Read2V( m_zhan, (ushort)(0x4000 + 6 * index), 6, out ushort[] buff, out msg) == false)
                     {
                         return false;
                     }
@@ -1695,8 +1692,8 @@ namespace Torromex.Models
         {
             msg = "";
             int num;
-            ushort[] buff = new UInt16[2];
-            UInt16[] nums = new ushort[257];
+            ushort[] buff;
+            UInt16[] nums;
             str = "";
             for (int i = 0; i < this.m_tongdao.Length; i++)
             {
@@ -1931,8 +1928,6 @@ namespace Torromex.Models
         /// </summary>
         public bool Read2V(byte zhan, UInt16 index, UInt16 size, out UInt16[] buff, out string msg)
         {
-            buff = null;
-            bool ret = false;
             byte[] busy = new byte[8];
             buff = new UInt16[size];
             int i = 0;
@@ -1950,12 +1945,7 @@ namespace Torromex.Models
                 long crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
                 busy[6] = (byte)(crc % 256);
                 busy[7] = (byte)(crc / 256);
-                if (this.SendData(busy, m_delay, num * 2 + 5, true, out msg) == false) return ret;
-                if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
-                {
-                    msg = "回复的不是本条指令.";
-                    return false;
-                }
+                if (this.SendData(busy, m_delay, num * 2 + 5, true, out msg) == false) return false;
                 if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
                 {
                     msg = "回复的不是本条指令.";
@@ -1971,8 +1961,7 @@ namespace Torromex.Models
                 }
                 i += num;
             } while (i < size);
-            ret = true;
-            return ret;
+            return true;
         }
         /// <summary>
         /// Function 4, read input registers. The reply is expected to be size * 2 + 5 bytes.
@@ -1990,7 +1979,6 @@ namespace Torromex.Models
             int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
             busy[6] = (byte)(crc % 256);
             busy[7] = (byte)(crc / 256);
-            byte[] a = new byte[size * 2 + 6 + 1];
             if (SendData(busy, m_delay, size * 2 + 5, true, out msg) == false) return false;
             if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
             {
@@ -2025,7 +2013,6 @@ namespace Torromex.Models
             int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
             busy[6] = (byte)(crc % 256);
             busy[7] = (byte)(crc / 256);
-            byte[] a = new byte[9];
             if (this.SendData(busy, m_delay, 8, true, out msg) == false) return false;
             if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
             {
@@ -2113,8 +2100,7 @@ namespace Torromex.Models
         public bool Write2V(byte zhan, int index, long[] buff, int size,out string  msg)
         {
             msg = "";
-            bool ret = false;
-            if (size > buff.Length + 1) return ret;
+            if (size > buff.Length + 1) return false;
             int i = 0;
             do
             {
@@ -2142,7 +2128,7 @@ namespace Torromex.Models
                 // The CRC is sent low byte first, as in all frames here.
                 busy[busy.Length - 2] = (byte)(crc % 256);
                 busy[busy.Length - 1] = (byte)(crc / 256);
-                if (this.SendData(busy, m_delay, 8, true, out msg) == false) return ret;
+                if (this.SendData(busy, m_delay, 8, true, out msg) == false) return false;
                 if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
                 {
                     msg = "回复的不是本条指令.";
