@@ -286,7 +286,7 @@ namespace Torromex.Models
         {
             msg = "";
             int rxi;
-            byte[] busy = new byte[100];
+            byte[] rx = new byte[100];
             Txcnt++;
 
             if (port == null)
@@ -307,7 +307,7 @@ namespace Torromex.Models
                 {
                     port.ReceiveTimeout = 1;
                     for (int n = 0; n < 1000; n++)
-                    { if (port.Receive(busy) <= 0) break; }
+                    { if (port.Receive(rx) <= 0) break; }
                 }
             }
             catch (Exception)
@@ -330,7 +330,7 @@ namespace Torromex.Models
                     Thread.Sleep(10);
                     if (port.Available > 0)
                     {
-                        rxi = port.Receive(busy, SocketFlags.None);
+                        rxi = port.Receive(rx, SocketFlags.None);
                         if (rxi > 0) break;
                         msg = "发现数据,但没接到!";
                         break;
@@ -363,12 +363,12 @@ namespace Torromex.Models
                 return 0;
             }
 
-            m_log.SaveMessage("debug.txt", "Recove", Basic.Hex2Str(busy, 0, rxi, false));
+            m_log.SaveMessage("debug.txt", "Recove", Basic.Hex2Str(rx, 0, rxi, false));
 
             if (rxsize > 0 && rxi < rxsize)
             {
                 msg = "接收长度不够" + "\t" + "发送:" + Basic.Hex2Str(tx, 0, tx.Length, false) +
-                     "\t" + "回复" + Basic.Hex2Str(busy, 0, rxi, false);
+                     "\t" + "回复" + Basic.Hex2Str(rx, 0, rxi, false);
                 m_log.SaveMessage("debug.txt", "Recove", msg);
                 return 0;
             }
@@ -377,22 +377,22 @@ namespace Torromex.Models
             {
                 // A CRC16 computed over a frame that includes its own trailing CRC yields 0 when
                 // the frame is intact.
-                if (Basic.CRC16(busy, 0, rxsize, m_CRC颠倒) != 0)
+                if (Basic.CRC16(rx, 0, rxsize, m_CRC颠倒) != 0)
                 {
                     msg = "crc错" + "\t" + "发送:" + Basic.Hex2Str(tx, 0, tx.Length, false) +
-                     "\t" + "回复" + Basic.Hex2Str(busy, 0, rxi, false);
+                     "\t" + "回复" + Basic.Hex2Str(rx, 0, rxi, false);
                     m_log.SaveMessage("debug.txt", "Recove", msg);
                     return 0;
                 }
                 // Station 0 and 255 are accepted as wildcard addresses: a request sent to either
                 // accepts a reply from any station.
-                if (busy[0] != tx[0] && tx[0] != 0 && tx[0] != 255)
+                if (rx[0] != tx[0] && tx[0] != 0 && tx[0] != 255)
                 {
                     msg = "回复不是当前站号的.";
                     m_log.SaveMessage("debug.txt", "Recove", msg);
                     return 0;
                 }
-                if (busy[1] != tx[1])
+                if (rx[1] != tx[1])
                 {
                     msg = "回复不是当前命令";
                     m_log.SaveMessage("debug.txt", "Recove", msg);
@@ -400,8 +400,8 @@ namespace Torromex.Models
                 }
             }
             Rxcnt++;
-            // busy is 100 bytes and m_Rx is 128, so this copy always fits.
-            for (int n = 0; n < rxi; n++) m_Rx[n] = busy[n];
+            // rx is 100 bytes and m_Rx is 128, so this copy always fits.
+            for (int n = 0; n < rxi; n++) m_Rx[n] = rx[n];
             return rxi;
         }
 
@@ -429,7 +429,7 @@ namespace Torromex.Models
                 msg = "连接已断开!";
                 return 0;
             }
-            byte[] busy = new byte[200];
+            byte[] rx = new byte[200];
             Txcnt++;
 
             // Flushes bytes already waiting so a late reply to an earlier request is not paired
@@ -441,7 +441,7 @@ namespace Torromex.Models
                     do
                     {
                         port.ReceiveTimeout = 1;
-                        rxi = stream.Read(busy, 0, busy.Length);
+                        rxi = stream.Read(rx, 0, rx.Length);
                     }
                     while (rxi > 0);
                 }
@@ -477,7 +477,7 @@ namespace Torromex.Models
                     Thread.Sleep(10);
                     if (port.Available > 0)
                     {
-                        rxi = stream.Read(busy, 0, busy.Length);
+                        rxi = stream.Read(rx, 0, rx.Length);
                         if (rxi > 0) break;
                         msg = "发现数据,但没接到!";
                         break;
@@ -511,15 +511,15 @@ namespace Torromex.Models
             }    
             if(m_Tran==false)
             {
-                string str = System.Text.Encoding.Default.GetString(busy, 0, rxi);
+                string str = System.Text.Encoding.Default.GetString(rx, 0, rxi);
                 m_log.SaveMessage("debug.txt", "Recove", str);
                 if (str.IndexOf("rev\t") == 0)
                 {
                     str = str.Substring(4,str.Length-4);
                     // After this the reply is the decoded binary frame. The length and CRC checks
                     // below then apply to the device bytes, not to the gateway text.
-                    if(Basic.StrToHex (str,0,str.Length,out busy,out msg)==false) return 0;
-                    rxi = busy.Length;
+                    if(Basic.StrToHex (str,0,str.Length,out rx,out msg)==false) return 0;
+                    rxi = rx.Length;
                 }
                 else if (str.IndexOf("err\t") == 0)
                 {
@@ -533,44 +533,44 @@ namespace Torromex.Models
             }
             else
             {
-                m_log.SaveMessage("debug.txt", "Recove", Basic.Hex2Str(busy, 0, rxi, true));
+                m_log.SaveMessage("debug.txt", "Recove", Basic.Hex2Str(rx, 0, rxi, true));
             }
 
 
             if (rxsize > 0 && rxi < rxsize)
             {
                 msg = "接收长度不够" + "\t" + "发送:" + Basic.Hex2Str(tx, 0, tx.Length, false) +
-                    "\t" + "回复" + Basic.Hex2Str(busy, 0, rxi, false);
+                    "\t" + "回复" + Basic.Hex2Str(rx, 0, rxi, false);
 
                 return 0;
             }
             if (rxsize <= 0) rxsize = rxi;
             if (crc)
             {
-                if (Basic.CRC16(busy, 0, rxsize, m_CRC颠倒) != 0)
+                if (Basic.CRC16(rx, 0, rxsize, m_CRC颠倒) != 0)
                 {
                     msg = "crc错" + "\t" + "发送:" + Basic.Hex2Str(tx, 0, tx.Length, false) +
-                     "\t" + "回复" + Basic.Hex2Str(busy, 0, rxi, false);
+                     "\t" + "回复" + Basic.Hex2Str(rx, 0, rxi, false);
 
                     return 0;
                 }
-                if (busy[0] != tx[0] && tx[0] != 0 && tx[0] != 255)
+                if (rx[0] != tx[0] && tx[0] != 0 && tx[0] != 255)
                 {
                     msg = "回复不是当前站号的.";
 
                     return 0;
                 }
-                if (busy[1] != tx[1])
+                if (rx[1] != tx[1])
                 {
                     msg = "回复不是当前命令";
                     return 0;
                 }
             }
             Rxcnt++;
-            // busy can hold 200 bytes but m_Rx only 128, so the copy is clamped. The returned
+            // rx can hold 200 bytes but m_Rx only 128, so the copy is clamped. The returned
             // length can exceed what m_Rx holds.
             int copylen = Math.Min(rxi, m_Rx.Length);
-            for (int n = 0; n < copylen; n++) m_Rx[n] = busy[n];
+            for (int n = 0; n < copylen; n++) m_Rx[n] = rx[n];
             return rxi;
         }
 
@@ -1842,27 +1842,27 @@ namespace Torromex.Models
                 buff = null;
                 return false;
             }
-            byte[] busy = new byte[8];
-            busy[0] = zhan;
-            busy[1] = 0x01;
-            busy[2] = (byte)(start / 256);
-            busy[3] = (byte)(start % 256);
-            busy[4] = (byte)(size / 256);
-            busy[5] = (byte)(size % 256);
-            int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
-            busy[6] = (byte)(crc % 256);
-            busy[7] = (byte)(crc / 256);
+            byte[] tx = new byte[8];
+            tx[0] = zhan;
+            tx[1] = 0x01;
+            tx[2] = (byte)(start / 256);
+            tx[3] = (byte)(start % 256);
+            tx[4] = (byte)(size / 256);
+            tx[5] = (byte)(size % 256);
+            int crc = Basic.CRC16(tx, 0, 6, m_CRC颠倒);
+            tx[6] = (byte)(crc % 256);
+            tx[7] = (byte)(crc / 256);
             int num;
             if ((size % 8) != 0)
                 num = size / 8 + 6;
             else
                 num = size / 8 + 5;
-            if (this.SendData(busy, m_delay, num, true, out msg) == false)
+            if (this.SendData(tx, m_delay, num, true, out msg) == false)
             {
                 buff = null;
                 return false;
             }
-            if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
+            if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0])
             {
                 msg = "回复的不是本条指令.";
                 buff = null;
@@ -1893,18 +1893,18 @@ namespace Torromex.Models
             {
                 return false;
             }
-            byte[] busy = new byte[8];
-            busy[0] = zhan;
-            busy[1] = 0x02;
-            busy[2] = (byte)(start / 256);
-            busy[3] = (byte)(start % 256);
-            busy[4] = (byte)(size / 256);
-            busy[5] = (byte)(size % 256);
-            int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
-            busy[6] = (byte)(crc % 256);
-            busy[7] = (byte)(crc / 256);
-            if (this.SendData(busy, m_delay, (size + 7) / 8 + 5, true, out msg) == false) return false;
-            if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
+            byte[] tx = new byte[8];
+            tx[0] = zhan;
+            tx[1] = 0x02;
+            tx[2] = (byte)(start / 256);
+            tx[3] = (byte)(start % 256);
+            tx[4] = (byte)(size / 256);
+            tx[5] = (byte)(size % 256);
+            int crc = Basic.CRC16(tx, 0, 6, m_CRC颠倒);
+            tx[6] = (byte)(crc % 256);
+            tx[7] = (byte)(crc / 256);
+            if (this.SendData(tx, m_delay, (size + 7) / 8 + 5, true, out msg) == false) return false;
+            if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0])
             {
                 msg = "回复的不是本条指令.";
                 return false;
@@ -1928,7 +1928,7 @@ namespace Torromex.Models
         /// </summary>
         public bool Read2V(byte zhan, UInt16 index, UInt16 size, out UInt16[] buff, out string msg)
         {
-            byte[] busy = new byte[8];
+            byte[] tx = new byte[8];
             buff = new UInt16[size];
             int i = 0;
             do
@@ -1936,17 +1936,17 @@ namespace Torromex.Models
                 byte num = 0;
                 if (size - i > m_OneReadByte) num = (byte)m_OneReadByte;
                 else num = (byte)(size - i);
-                busy[0] = zhan;
-                busy[1] = 3;
-                busy[2] = (byte)((index + i) / 256);
-                busy[3] = (byte)((index + i) % 256);
-                busy[4] = 0;
-                busy[5] = num;
-                long crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
-                busy[6] = (byte)(crc % 256);
-                busy[7] = (byte)(crc / 256);
-                if (this.SendData(busy, m_delay, num * 2 + 5, true, out msg) == false) return false;
-                if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
+                tx[0] = zhan;
+                tx[1] = 3;
+                tx[2] = (byte)((index + i) / 256);
+                tx[3] = (byte)((index + i) % 256);
+                tx[4] = 0;
+                tx[5] = num;
+                long crc = Basic.CRC16(tx, 0, 6, m_CRC颠倒);
+                tx[6] = (byte)(crc % 256);
+                tx[7] = (byte)(crc / 256);
+                if (this.SendData(tx, m_delay, num * 2 + 5, true, out msg) == false) return false;
+                if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0])
                 {
                     msg = "回复的不是本条指令.";
                     return false;
@@ -1969,18 +1969,18 @@ namespace Torromex.Models
         public bool ReadAI(byte zhan, ushort  start, ushort  size, out UInt16[] buff, out string msg)
         {
             buff = null;
-            byte[] busy = new byte[8];
-            busy[0] = zhan;//站号
-            busy[1] = 4;
-            busy[2] = (byte)(start / 256);//00启始地址
-            busy[3] = (byte)(start % 256);//地址
-            busy[4] = (byte)(size / 256);
-            busy[5] = (byte)(size % 256);
-            int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
-            busy[6] = (byte)(crc % 256);
-            busy[7] = (byte)(crc / 256);
-            if (SendData(busy, m_delay, size * 2 + 5, true, out msg) == false) return false;
-            if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
+            byte[] tx = new byte[8];
+            tx[0] = zhan;//站号
+            tx[1] = 4;
+            tx[2] = (byte)(start / 256);//00启始地址
+            tx[3] = (byte)(start % 256);//地址
+            tx[4] = (byte)(size / 256);
+            tx[5] = (byte)(size % 256);
+            int crc = Basic.CRC16(tx, 0, 6, m_CRC颠倒);
+            tx[6] = (byte)(crc % 256);
+            tx[7] = (byte)(crc / 256);
+            if (SendData(tx, m_delay, size * 2 + 5, true, out msg) == false) return false;
+            if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0])
             {
                 msg = "回复的不是本条指令.";
                 return false;
@@ -2003,18 +2003,18 @@ namespace Torromex.Models
         /// </summary>
         public bool Write1DO(byte zhan, int index, bool val, out string msg)
         {
-            byte[] busy = new byte[8];
-            busy[0] = zhan;
-            busy[1] = 5;
-            busy[2] = (byte)(index / 256);
-            busy[3] = (byte)(index % 256);
-            if (val == true) busy[4] = 0xff; else busy[4] = 0;
-            busy[5] = 0x00;
-            int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
-            busy[6] = (byte)(crc % 256);
-            busy[7] = (byte)(crc / 256);
-            if (this.SendData(busy, m_delay, 8, true, out msg) == false) return false;
-            if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
+            byte[] tx = new byte[8];
+            tx[0] = zhan;
+            tx[1] = 5;
+            tx[2] = (byte)(index / 256);
+            tx[3] = (byte)(index % 256);
+            if (val == true) tx[4] = 0xff; else tx[4] = 0;
+            tx[5] = 0x00;
+            int crc = Basic.CRC16(tx, 0, 6, m_CRC颠倒);
+            tx[6] = (byte)(crc % 256);
+            tx[7] = (byte)(crc / 256);
+            if (this.SendData(tx, m_delay, 8, true, out msg) == false) return false;
+            if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0])
             {
                 msg = "回复的不是本条指令.";
                 return false;
@@ -2026,18 +2026,18 @@ namespace Torromex.Models
         /// </summary>
         public bool Write1V(byte zhan, UInt16 index, UInt16 val, out string msg)
         {
-            byte[] busy = new byte[8];
-            busy[0] = zhan;//站号
-            busy[1] = 6;
-            busy[2] = (byte)(index / 256);
-            busy[3] = (byte)(index % 256);
-            busy[4] = (byte)(val / 256);
-            busy[5] = (byte)(val % 256);
-            int crc = Basic.CRC16(busy, 0, 6, m_CRC颠倒);
-            busy[6] = (byte)(crc % 256);
-            busy[7] = (byte)(crc / 256);
-            if (this.SendData(busy, m_delay, 8, true, out msg) == false) return false;
-            if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
+            byte[] tx = new byte[8];
+            tx[0] = zhan;//站号
+            tx[1] = 6;
+            tx[2] = (byte)(index / 256);
+            tx[3] = (byte)(index % 256);
+            tx[4] = (byte)(val / 256);
+            tx[5] = (byte)(val % 256);
+            int crc = Basic.CRC16(tx, 0, 6, m_CRC颠倒);
+            tx[6] = (byte)(crc % 256);
+            tx[7] = (byte)(crc / 256);
+            if (this.SendData(tx, m_delay, 8, true, out msg) == false) return false;
+            if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0])
             {
                 msg = "回复的不是本条指令.";
                 return false;
@@ -2058,24 +2058,24 @@ namespace Torromex.Models
             {
                 return false;
             }
-            byte[] busy = new byte[8 + (size - 1) / 8 + 2];
-            busy[0] = zhan;//站号
-            busy[1] = 0x0F;
-            busy[2] = (byte)(start / 256);
-            busy[3] = (byte)(start % 256);
-            busy[4] = (byte)(size / 256);
-            busy[5] = (byte)(size % 256);
-            busy[6] = (byte)((size - 1) / 8 + 1);//字节数
+            byte[] tx = new byte[8 + (size - 1) / 8 + 2];
+            tx[0] = zhan;//站号
+            tx[1] = 0x0F;
+            tx[2] = (byte)(start / 256);
+            tx[3] = (byte)(start % 256);
+            tx[4] = (byte)(size / 256);
+            tx[5] = (byte)(size % 256);
+            tx[6] = (byte)((size - 1) / 8 + 1);//字节数
             for (int i = 0; i < size; i++)
             {
                 if (buff[i] == true)
-                    busy[7 + i / 8] |= (byte)(1 << (i % 8));
+                    tx[7 + i / 8] |= (byte)(1 << (i % 8));
             }
-            int crc = Basic.CRC16(busy, 0, busy.Length - 2, m_CRC颠倒);
-            busy[busy.Length - 2] = (byte)(crc % 256);
-            busy[busy.Length - 1] = (byte)(crc / 256);
-            if (this.SendData(busy, m_delay, 8, true, out msg) == false) return false;
-            if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
+            int crc = Basic.CRC16(tx, 0, tx.Length - 2, m_CRC颠倒);
+            tx[tx.Length - 2] = (byte)(crc % 256);
+            tx[tx.Length - 1] = (byte)(crc / 256);
+            if (this.SendData(tx, m_delay, 8, true, out msg) == false) return false;
+            if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0])
             {
                 msg = "回复的不是本条指令.";
                 return false;
@@ -2107,29 +2107,29 @@ namespace Torromex.Models
                 byte num = 0;
                 if (size - i > m_OneReadByte) num = (byte)m_OneReadByte;
                 else num = (byte)(size - i);
-                byte[] busy = new byte[num * 2 + 7 + 2];
-                busy[0] = zhan;//站号
-                busy[1] = 0x10;
-                busy[2] = (byte)((index + i) / 256);
-                busy[3] = (byte)((index + i) % 256);
-                busy[4] = 0;//数量 00
-                busy[5] = num;
-                busy[6] = (byte)(num * 2);
+                byte[] tx = new byte[num * 2 + 7 + 2];
+                tx[0] = zhan;//站号
+                tx[1] = 0x10;
+                tx[2] = (byte)((index + i) / 256);
+                tx[3] = (byte)((index + i) % 256);
+                tx[4] = 0;//数量 00
+                tx[5] = num;
+                tx[6] = (byte)(num * 2);
 
                 for (int j = 0; j < num; j++)
                 {
                     long size1 = buff[i + j];
                     // Negative values are sent as two's complement. Example: -1 becomes 65535.
                     if (size1 < 0) size1 = 65536 + size1;//将负值转换正值，
-                    busy[7 + j * 2] = (byte)(size1 / 256);
-                    busy[8 + j * 2] = (byte)(size1 % 256);
+                    tx[7 + j * 2] = (byte)(size1 / 256);
+                    tx[8 + j * 2] = (byte)(size1 % 256);
                 }
-                long crc = Basic.CRC16(busy, 0, busy.Length - 2, m_CRC颠倒);
+                long crc = Basic.CRC16(tx, 0, tx.Length - 2, m_CRC颠倒);
                 // The CRC is sent low byte first, as in all frames here.
-                busy[busy.Length - 2] = (byte)(crc % 256);
-                busy[busy.Length - 1] = (byte)(crc / 256);
-                if (this.SendData(busy, m_delay, 8, true, out msg) == false) return false;
-                if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
+                tx[tx.Length - 2] = (byte)(crc % 256);
+                tx[tx.Length - 1] = (byte)(crc / 256);
+                if (this.SendData(tx, m_delay, 8, true, out msg) == false) return false;
+                if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0])
                 {
                     msg = "回复的不是本条指令.";
                     return false;
@@ -2158,7 +2158,7 @@ namespace Torromex.Models
                 msg = "读取文件不能大于32768!";
                 return false;
             }
-            byte[] busy = new byte[12];
+            byte[] tx = new byte[12];
             int i = 0;
             buff = new UInt16[size];
             byte onelen = 0;
@@ -2178,21 +2178,21 @@ namespace Torromex.Models
                 start1 %= 32768;
                 onelen = num;
 
-                busy[0] = zhan;
-                busy[1] = 0x14;
-                busy[2] = 0x7;
-                busy[3] = 0x06;
-                busy[4] = (byte)(page1 >> 8);
-                busy[5] = (byte)(page1);
-                busy[6] = (byte)(start1 >> 8);
-                busy[7] = (byte)(start1);
-                busy[8] = (byte)(num >> 8);
-                busy[9] = num;
-                int crc = Basic.CRC16(busy, 0, 10, m_CRC颠倒);
-                busy[10] = (byte)(crc % 256);
-                busy[11] = (byte)(crc / 256);
-                if (this.SendData(busy, m_delay, num * 2 + 2 + 5, true, out msg) == false) return false;
-                if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0] && busy[1] != 0x14)
+                tx[0] = zhan;
+                tx[1] = 0x14;
+                tx[2] = 0x7;
+                tx[3] = 0x06;
+                tx[4] = (byte)(page1 >> 8);
+                tx[5] = (byte)(page1);
+                tx[6] = (byte)(start1 >> 8);
+                tx[7] = (byte)(start1);
+                tx[8] = (byte)(num >> 8);
+                tx[9] = num;
+                int crc = Basic.CRC16(tx, 0, 10, m_CRC颠倒);
+                tx[10] = (byte)(crc % 256);
+                tx[11] = (byte)(crc / 256);
+                if (this.SendData(tx, m_delay, num * 2 + 2 + 5, true, out msg) == false) return false;
+                if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0] && tx[1] != 0x14)
                 {
                     msg = "回复的不是本条指令.";
                     return false;
@@ -2226,46 +2226,46 @@ namespace Torromex.Models
                 msg = "写入地址不能大于32767";
                 return false;
             }
-            byte[] busy = new byte[11 + size * 2 + 1];
-            busy[0] = zhan;
-            busy[1] = 0x15;
-            busy[2] = (byte)(size * 2 + 7);
-            busy[3] = 0x06;
-            busy[4] = (byte)(page / 256);
-            busy[5] = (byte)(page % 256);
-            busy[6] = (byte)(index / 256);
-            busy[7] = (byte)(index % 256);
-            busy[8] = (byte)(size / 256);
-            busy[9] = (byte)(size % 256);
+            byte[] tx = new byte[11 + size * 2 + 1];
+            tx[0] = zhan;
+            tx[1] = 0x15;
+            tx[2] = (byte)(size * 2 + 7);
+            tx[3] = 0x06;
+            tx[4] = (byte)(page / 256);
+            tx[5] = (byte)(page % 256);
+            tx[6] = (byte)(index / 256);
+            tx[7] = (byte)(index % 256);
+            tx[8] = (byte)(size / 256);
+            tx[9] = (byte)(size % 256);
             for (int i = 0; i < size; i++)
             {
-                busy[10 + i * 2] = (byte)(buff[i] / 256);
-                busy[11 + i * 2] = (byte)(buff[i] % 256);
+                tx[10 + i * 2] = (byte)(buff[i] / 256);
+                tx[11 + i * 2] = (byte)(buff[i] % 256);
             }
-            long crc = Basic.CRC16(busy, 0, 10 + size * 2, m_CRC颠倒);
-            busy[10 + size * 2] = (byte)(crc % 256);
-            busy[11 + size * 2] = (byte)(crc / 256);
+            long crc = Basic.CRC16(tx, 0, 10 + size * 2, m_CRC颠倒);
+            tx[10 + size * 2] = (byte)(crc % 256);
+            tx[11 + size * 2] = (byte)(crc / 256);
             // Devices answer this in one of two reply lengths. The first call tries 8 bytes, then
             // 12, and remembers which worked in m_历史新版本 (1 or 2) for later calls.
             if (m_历史新版本 == 0)
             {
-                if (this.SendData(busy, m_delay, 8, true, out msg) == false)
+                if (this.SendData(tx, m_delay, 8, true, out msg) == false)
                 {
-                    if (this.SendData(busy, m_delay, 12, true, out msg) == false) return false;
+                    if (this.SendData(tx, m_delay, 12, true, out msg) == false) return false;
                     m_历史新版本 = 2;
                 }
                 else m_历史新版本 = 1;
             }
             else if (m_历史新版本 == 1)
             {
-                if (this.SendData(busy, m_delay, 8, true, out msg) == false) return false;
+                if (this.SendData(tx, m_delay, 8, true, out msg) == false) return false;
 
             }
             else
             {
-                if (this.SendData(busy, m_delay, 12, true, out msg) == false) return false;
+                if (this.SendData(tx, m_delay, 12, true, out msg) == false) return false;
             }
-            if (busy[0] != 255 && busy[0] != 0 && busy[0] != m_Rx[0])
+            if (tx[0] != 255 && tx[0] != 0 && tx[0] != m_Rx[0])
             {
                 msg = "回复的不是本条指令.";
                 return false;
