@@ -614,10 +614,10 @@ namespace Torromex.Models
                 m_delay = 300;
                 port.Open();
             }
-            catch (Exception e10)
+            catch (Exception ex)
             {
-                msg = e10.Message;
-                Basic.DebugTXT("OpenOnComm", e10.Message);
+                msg = ex.Message;
+                Basic.DebugTXT("OpenOnComm", ex.Message);
                 return false;
             }
             m_port = new LOCKPORT(port);
@@ -639,9 +639,9 @@ namespace Torromex.Models
                 port.Write(send, 0, send.Length);
                 m_log.SaveMessage("debug.txt", "Send", Basic.Hex2Str(send, 0, send.Length, false));
             }
-            catch (Exception e10)
+            catch (Exception ex)
             {
-                msg = e10.ToString();
+                msg = ex.ToString();
                 m_log.SaveMessage("plant", "写入错误", msg);
                 return -1;
             }
@@ -2118,11 +2118,11 @@ namespace Torromex.Models
 
                 for (int j = 0; j < num; j++)
                 {
-                    long size1 = buff[i + j];
+                    long val = buff[i + j];
                     // Negative values are sent as two's complement. Example: -1 becomes 65535.
-                    if (size1 < 0) size1 = 65536 + size1;//将负值转换正值，
-                    tx[7 + j * 2] = (byte)(size1 / 256);
-                    tx[8 + j * 2] = (byte)(size1 % 256);
+                    if (val < 0) val = 65536 + val;//将负值转换正值，
+                    tx[7 + j * 2] = (byte)(val / 256);
+                    tx[8 + j * 2] = (byte)(val % 256);
                 }
                 long crc = Basic.CRC16(tx, 0, tx.Length - 2, m_CRC颠倒);
                 // The CRC is sent low byte first, as in all frames here.
