@@ -173,15 +173,15 @@ namespace midator
             Type T = obj.GetType();
             string tname = F获取类名(obj);
             tname = F获取主表名(tname);
-            foreach (PropertyInfo prots in T.GetProperties())
+            foreach (PropertyInfo property in T.GetProperties())
             {
                 // Only properties with exactly one JsonProperty attribute are recorded, e.g. a
                 // property Name marked with PropertyName "n" maps Name to n.
-                var pa = prots.GetCustomAttributes(typeof(JsonPropertyAttribute), true);
+                var pa = property.GetCustomAttributes(typeof(JsonPropertyAttribute), true);
                 if (pa.Length == 1)
                 {
-                    JsonPropertyAttribute ptroptag = (JsonPropertyAttribute)pa[0];
-                    prop.Add(prots.Name, ptroptag.PropertyName);
+                    JsonPropertyAttribute proptag = (JsonPropertyAttribute)pa[0];
+                    prop.Add(property.Name, proptag.PropertyName);
                 }
             }
             // Remove then Add lets a class be registered again, replacing its earlier map.
@@ -935,9 +935,9 @@ namespace midator
             Type T = obj.GetType();
             Dictionary<string, Object> map = new Dictionary<string, object>();
 
-            foreach (PropertyInfo kv in T.GetProperties())
+            foreach (PropertyInfo property in T.GetProperties())
             {
-                map.Add(kv.Name, kv.GetValue(obj));
+                map.Add(property.Name, property.GetValue(obj));
             }
             return map;
         }
